@@ -1269,7 +1269,7 @@ namespace Dalvitro
             SetTarget(p);
             victim = p;
             route = r;
-            shriekIndex = LgSounds.Next(punish ? Bank.Wild : Bank.Shriek);
+            shriekIndex = LgSounds.Next(punish ? Bank.Scream : Bank.Shriek);
             Rpc("StrikeRPC", RpcTarget.All, p.photonView.ViewID, (int)r, shriekIndex, punish);
             UpdateState(State.Coil);
             LgPlugin.Debug($"[Dalvitro] coiling at {p.playerName} via {r}{(punish ? " (provoked)" : "")}");

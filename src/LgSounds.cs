@@ -7,6 +7,29 @@ using UnityEngine;
 namespace Dalvitro
 {
     /// <summary>
+    /// The sound banks, in the order LgSounds.Load adds them. Scream is also the provoked strike's
+    /// shriek.
+    /// </summary>
+    internal enum Bank
+    {
+        Settle,
+        Tell,
+        Lunge,
+        Shriek,
+        Bite,
+        Retract,
+        Blink,
+        Hurt,
+        Stun,
+        Death,
+        Spawn,
+        Whisper,
+        Door,
+        Vanish,
+        Scream
+    }
+
+    /// <summary>
     /// One Deck per Bank, filled by Load. A bank with no clips is still stored, so lookups never
     /// fail, but Play returns null for it.
     /// </summary>

@@ -593,7 +593,7 @@ public class LgVisuals : MonoBehaviour
     void OnFaceStart(bool mine)
     {
         int index = ai.shriekIndex;
-        FromHead(ai.provoked ? Bank.ProvokedShriek : Bank.Shriek, index, 1f);
+        FromHead(ai.provoked ? Bank.Scream : Bank.Shriek, index, 1f);
         if (!mine) return;
         if (CameraGlitch.Instance) CameraGlitch.Instance.PlayTiny();
         GameDirector.instance.CameraImpact.Shake(4f, 0.15f);
