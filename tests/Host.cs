@@ -14,7 +14,7 @@ namespace Dalvitro.Tests;
 
 internal static class Host
 {
-    internal static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "dalvitro-tests", "config");
+    internal static readonly string ConfigDir = Path.Combine(System.AppContext.BaseDirectory, "config");
     internal static string ConfigFile => Path.Combine(ConfigDir, LgPlugin.Guid + ".cfg");
 
     internal static PlayerAvatar Me, Other;
