@@ -31,14 +31,6 @@ public class BodyTests
         Assert.Null(LgSounds.Play(Bank.Door, Vector3.zero));
     }
 
-    /// <summary>A frame that starts as the game's animator does, posing every bone; the placeholder rig has no clips,
-    /// so its rest pose is put back, and what LgVisuals lays over the pose shows alone.</summary>
-    static System.Action Frames(LgAI ai)
-    {
-        var bones = ai.visuals.transform.Find("Lg/Model").GetComponentsInChildren<Transform>().Select(t => (t, t.localRotation)).ToArray();
-        return () => { foreach (var (t, r) in bones) t.localRotation = r; Engine.Step(0.02f); };
-    }
-
     static Transform Bone(LgAI ai, string path) => ai.visuals.transform.Find("Lg/Model/hips/spine/chest/neck/" + path);
 
     /// <summary>A level whose creature roams unseen: the host looks up, away from every spawn point and place.</summary>
@@ -63,12 +55,11 @@ public class BodyTests
         var v = ai.visuals;
         var eye = v.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterials[1];
         Host.Place(ai, new Vector3(0f, 0f, 6f), Vector3.right);
-        var frame = Frames(ai);
-        for (int i = 0; i < 25; i++) frame();
+        Engine.Run(0.5f);
         Assert.Equal((null, 0f), (ai.target, eye.GetColor("_EmissionColor").maxColorComponent));
 
         Host.Look(Host.Me, v.EyePosition + Vector3.down);
-        for (int i = 0; i < 50; i++) frame();
+        Engine.Run(1f);
         Assert.Equal((true, Host.Me), (ai.frozen, ai.target));
         Assert.True(eye.GetColor("_EmissionColor").maxColorComponent > 1.5f);
         var head = Bone(ai, "head");
@@ -77,7 +68,7 @@ public class BodyTests
 
         var held = v.transform.position;
         ai.enemy.EnemyTeleported(held + Vector3.right * 2f);
-        frame();
+        Engine.Step(0.02f);
         Assert.Equal(held, v.transform.position);
         // A twitch rattles the head with the settle sound at 0.35 of its volume.
         bool Twitch() => GameObject.all.Any(g => g.name.StartsWith("Sound lg_settle") && g.GetComponent<AudioSource>().volume < 0.3f);
@@ -100,14 +91,13 @@ public class BodyTests
             Host.Place(ai, at, Vector3.forward);
             Host.Look(Host.Me, Vector3.forward * 9f);
             Assert.Equal(at, ai.visuals.transform.position);
-            var frame = Frames(ai);
             var v = ai.visuals.neck.GetComponent<MeshFilter>().sharedMesh.vertices;
             Vector3 Ring(int k) => ai.visuals.neck.transform.TransformPoint(Enumerable.Range(13 * k, 13).Aggregate(Vector3.zero, (s, i) => s + v[i]) / 13f);
             float light = 1f, offRoute = 0f, open = 0f, shut = 99f, offFace = 0f;
             Sight(ai, victim);
             for (int i = 0; i < 150 && ai.currentState != LgAI.State.Retract; i++)
             {
-                frame();
+                Engine.Step(0.02f);
                 v = ai.visuals.neck.GetComponent<MeshFilter>().sharedMesh.vertices;
                 light = Mathf.Min(light, Host.Me.flashlightController.spotlight.intensity);
                 if (ai.currentState != LgAI.State.Face) continue;

@@ -21,6 +21,7 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly List<string> states = new();
+        (Transform bone, Vector3 position, Quaternion rotation)[] pose = new (Transform, Vector3, Quaternion)[0];
         public AnimatorCullingMode cullingMode { get; set; }
         public bool applyRootMotion { get; set; }
         public float speed { get; set; } = 1;
@@ -31,6 +32,21 @@ namespace UnityEngine
             Enter(stateName, layer);
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new(layerIndex < states.Count ? states[layerIndex] : null);
+
+        internal override void OnAwake()
+        {
+            var bones = GetComponentsInChildren<Transform>(true);
+            pose = new (Transform, Vector3, Quaternion)[bones.Length - 1];
+            for (int i = 1; i < bones.Length; i++) pose[i - 1] = (bones[i], bones[i].localPosition, bones[i].localRotation);
+        }
+
+        // The animation pass, between Update and LateUpdate: the bones take the pose again. The placeholder art has no
+        // clips, so that is the pose they had when the animator awoke.
+        internal void Animate()
+        {
+            foreach (var (bone, position, rotation) in pose)
+                if (bone) (bone.localPosition, bone.localRotation) = (position, rotation);
+        }
 
         void Enter(string state, int layer)
         {

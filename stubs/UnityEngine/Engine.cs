@@ -48,13 +48,26 @@ public static class Engine
             foreach (var b in behaviours)
                 if (b.live && !b.started) { b.started = true; b.Send("Start"); }
             foreach (var message in loop)
+            {
+                if (message == "LateUpdate")
+                    foreach (var a in Animators()) a.Animate();
                 foreach (var b in behaviours)
                     if (b.live && b.started) b.Send(message);
+            }
         }
         finally
         {
             DestroyPending();
         }
+    }
+
+    static List<Animator> Animators()
+    {
+        var list = new List<Animator>();
+        foreach (var g in GameObject.all)
+            foreach (var c in g.components)
+                if (c is Animator a && a.isActiveAndEnabled) list.Add(a);
+        return list;
     }
 
     public static void Run(float seconds)
