@@ -23,11 +23,6 @@ public class AIReactionTests
         return ai;
     }
 
-    static void Sight(LgAI ai, PlayerAvatar p)
-    {
-        ai.enemy.Vision.onVisionTriggeredPlayer = p;
-        ai.enemy.Vision.onVisionTriggered.Invoke();
-    }
 
     static void Noise(LgAI ai, Vector3 at)
     {
@@ -54,7 +49,7 @@ public class AIReactionTests
         var ai = Calm(new Vector3(-10f, 0f, -4f), "[Senses]", "LoseSightTime = 1", "SearchTime = 1");
         GameContent.Wall(new Vector3(-5f, 2f, -5f), new Vector3(0.5f, 4f, 20f)); // hides the host
         var seen = Host.Other.transform.position;
-        Sight(ai, Host.Other);
+        Host.Sight(ai, Host.Other);
         Host.Other.transform.position = new Vector3(45f, 0f, -10f); // gone, out of his sight
         Assert.Equal(State.Hunt, ai.currentState);
 
@@ -195,7 +190,7 @@ public class AIReactionTests
     public void AHurtMidCoilCancelsItAndBlocksCoilsForASecondAStunDropsACoilAndRetractsALunge()
     {
         var ai = Calm(new Vector3(-10f, 0f, -4f));
-        Sight(ai, Host.Other);
+        Host.Sight(ai, Host.Other);
         Assert.True(Host.RunUntil(() => ai.currentState == State.Coil, 2f));
         ai.enemy.Health.Hurt(10, Vector3.forward);
         Assert.Equal((State.Hunt, null), (ai.currentState, ai.victim));

@@ -25,12 +25,6 @@ public class AITests
         return d.magnitude;
     }
 
-    /// <summary>The game's sighting event, raised as the game raises it.</summary>
-    static void Sight(LgAI ai, PlayerAvatar p)
-    {
-        ai.enemy.Vision.onVisionTriggeredPlayer = p;
-        ai.enemy.Vision.onVisionTriggered.Invoke();
-    }
 
     static void Report(LgAI ai, PlayerAvatar from, bool watching) =>
         typeof(LgAI).GetMethod("GazeReportRPC", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
@@ -140,7 +134,7 @@ public class AITests
         Host.Look(Host.Me, new Vector3(0f, 1.5f, 10f));
         Host.Place(ai, new Vector3(8f, 0f, 0f), Vector3.left);
         Host.RunUntil(() => ai.currentState == State.Idle, 2f);
-        Sight(ai, Host.Me);
+        Host.Sight(ai, Host.Me);
         Assert.Equal((State.Hunt, Host.Me), (ai.currentState, ai.target));
 
         // He closes in on the point behind the host (who looks along +z), not straight at him.
@@ -173,7 +167,7 @@ public class AITests
         GameContent.Wall(new Vector3(0f, 2.4f, 0f), new Vector3(1f, 0.2f, 1f));
         Host.Place(ai, new Vector3(8f, 0f, 0f), Vector3.left);
         Host.RunUntil(() => ai.currentState == State.Idle, 2f);
-        Sight(ai, Host.Me);
+        Host.Sight(ai, Host.Me);
         Wait(() => ai.currentState == State.Coil, 2f);
         Assert.Equal(LgAI.Route.Low, ai.route);
 
@@ -184,7 +178,7 @@ public class AITests
         GameContent.Wall(new Vector3(-10.38f, 1.5f, -10f), new Vector3(0.2f, 3f, 3f));
         Host.Place(ai, new Vector3(-10f, 0f, -4f), Vector3.back);
         Host.RunUntil(() => ai.currentState == State.Idle, 2f);
-        Sight(ai, Host.Other);
+        Host.Sight(ai, Host.Other);
         Wait(() => Flat(ai, guest) <= LgPlugin.StrikeRange.Value + 0.5f, 2f);
         float inRange = Time.time;
         Wait(() => Flat(ai, guest) < 0.1f, 1f);
@@ -272,7 +266,7 @@ public class AITests
         Host.Look(Host.Me, new Vector3(-10f, 1.5f, 0f));
         Host.Place(ai, new Vector3(0f, 0f, -8f), Vector3.forward);
         Host.RunUntil(() => ai.currentState == State.Idle, 2f);
-        Sight(ai, Host.Other);
+        Host.Sight(ai, Host.Other);
         // The host walks up behind him, looking away, and bumps into him.
         Host.Me.transform.position = ai.transform.position + Vector3.right;
         Host.Look(Host.Me, Host.Me.transform.position + new Vector3(10f, 1.5f, 0f));

@@ -42,11 +42,6 @@ public class BodyTests
         return ai;
     }
 
-    static void Sight(LgAI ai, PlayerAvatar p)
-    {
-        ai.enemy.Vision.onVisionTriggeredPlayer = p;
-        ai.enemy.Vision.onVisionTriggered.Invoke();
-    }
 
     [Fact]
     public void WatchedHeIsHeldTrackedAndGlowsTwitchesAfter5sAndLetsGoPast3m()
@@ -94,7 +89,7 @@ public class BodyTests
             var v = ai.visuals.neck.GetComponent<MeshFilter>().sharedMesh.vertices;
             Vector3 Ring(int k) => ai.visuals.neck.transform.TransformPoint(Enumerable.Range(13 * k, 13).Aggregate(Vector3.zero, (s, i) => s + v[i]) / 13f);
             float light = 1f, offRoute = 0f, open = 0f, shut = 99f, offFace = 0f;
-            Sight(ai, victim);
+            Host.Sight(ai, victim);
             for (int i = 0; i < 150 && ai.currentState != LgAI.State.Retract; i++)
             {
                 Engine.Step(0.02f);
@@ -181,7 +176,7 @@ public class BodyTests
             (hurt.volume, hurt.spatialBlend, hurt.transform.parent, hurt.transform.position));
 
         Host.Place(ai, new Vector3(0f, 0f, -2.5f), Vector3.forward);
-        Sight(ai, Host.Me);
+        Host.Sight(ai, Host.Me);
         Assert.True(Host.RunUntil(() => ai.currentState == LgAI.State.Coil, 3f));
         // The tell is a little louder for its own victim.
         var tell = Last("lg_tell");

@@ -109,6 +109,13 @@ internal static class Host
         return log.ToString();
     }
 
+    /// <summary>The game's sighting event, raised as the game raises it.</summary>
+    internal static void Sight(LgAI ai, PlayerAvatar p)
+    {
+        ai.enemy.Vision.onVisionTriggeredPlayer = p;
+        ai.enemy.Vision.onVisionTriggered.Invoke();
+    }
+
     /// <summary>Puts the creature at a point of the floor, facing the given way.</summary>
     internal static void Place(LgAI ai, Vector3 at, Vector3 facing)
     {
