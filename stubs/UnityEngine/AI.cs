@@ -6,8 +6,6 @@ public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
 public struct NavMeshHit
 {
     public Vector3 position { get; set; }
-    public float distance { get; set; }
-    public bool hit { get; set; }
 }
 
 public class NavMeshPath
@@ -23,7 +21,7 @@ public static class NavMesh
     public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
     {
         bool ok = (areaMask & 1) != 0 && Mathf.Abs(sourcePosition.y) <= maxDistance;
-        hit = ok ? new NavMeshHit { position = new Vector3(sourcePosition.x, 0, sourcePosition.z), distance = Mathf.Abs(sourcePosition.y), hit = true } : default;
+        hit = ok ? new NavMeshHit { position = new Vector3(sourcePosition.x, 0, sourcePosition.z) } : default;
         return ok;
     }
 

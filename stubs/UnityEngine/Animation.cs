@@ -90,7 +90,6 @@ namespace UnityEngine
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
             public bool playOnAwake { get => ps.playOnAwake; set => ps.playOnAwake = value; }
             public bool loop { get => ps.loop; set => ps.loop = value; }
-            public float duration { get => ps.duration; set => ps.duration = value; }
         }
 
         public struct EmissionModule

@@ -79,14 +79,4 @@ public class AssetBundle : Object
 
     public T LoadAsset<T>(string name) where T : Object =>
         assets.OfType<T>().FirstOrDefault(a => a && string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
-
-    public void Unload(bool unloadAllLoadedObjects)
-    {
-        if (unloadAllLoadedObjects)
-        {
-            foreach (var a in assets) DestroyImmediate(a);
-            DestroyImmediate(holder);
-        }
-        destroyed = true;
-    }
 }

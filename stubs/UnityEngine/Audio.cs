@@ -22,5 +22,4 @@ public class AudioSource : Behaviour
     public float spatialBlend { get; set; }
     public bool isPlaying => Time.timeAsDouble < until - Time.Tolerance;
     public void Play() => until = clip ? Time.timeAsDouble + clip.length : double.NegativeInfinity;
-    public void Stop() => until = double.NegativeInfinity;
 }

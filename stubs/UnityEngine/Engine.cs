@@ -11,7 +11,6 @@ public static class Time
     public static float fixedDeltaTime { get; internal set; } = 0.02f;
     public static float time => (float)timeAsDouble;
     public static double timeAsDouble { get; internal set; }
-    public static int frameCount { get; internal set; }
     internal const double Tolerance = 1e-6;
 }
 
@@ -38,7 +37,6 @@ public static class Engine
     {
         Time.deltaTime = Time.fixedDeltaTime = dt;
         Time.timeAsDouble += (double)(decimal)dt; // dt as written: 50 steps of 0.02f make 1 s
-        Time.frameCount++;
         var behaviours = new List<MonoBehaviour>();
         foreach (var g in GameObject.all)
             foreach (var c in g.components)

@@ -245,16 +245,13 @@ public static class Mathf
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Abs(float f) => MathF.Abs(f);
     public static int Abs(int value) => Math.Abs(value);
-    public static float Sign(float f) => f >= 0 ? 1 : -1;
     public static float Exp(float power) => MathF.Exp(power);
     public static float Pow(float f, float p) => MathF.Pow(f, p);
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Tan(float f) => MathF.Tan(f);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Asin(float f) => MathF.Asin(f);
-    public static float Acos(float f) => MathF.Acos(f);
     public static float Round(float f) => MathF.Round(f, MidpointRounding.ToEven);
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0, length);
 
@@ -265,7 +262,7 @@ public static class Mathf
     }
 
     public static float MoveTowards(float current, float target, float maxDelta) =>
-        Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
+        Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
 
     public static float MoveTowardsAngle(float current, float target, float maxDelta)
     {

@@ -22,8 +22,6 @@ public sealed class RequireComponent : Attribute
 
 public class Object
 {
-    static int lastId;
-    readonly int id = ++lastId;
     string ownName = "";
     internal bool destroyed;
 
@@ -34,7 +32,6 @@ public class Object
     }
 
     public HideFlags hideFlags { get; set; }
-    public int GetInstanceID() => id;
     public override string ToString() => $"{name} ({GetType().FullName})";
 
     static bool Dead(Object o) => o is null || o.destroyed;

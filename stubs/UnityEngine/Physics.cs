@@ -23,7 +23,6 @@ public struct LayerMask
     public static implicit operator int(LayerMask mask) => mask.value;
     public static implicit operator LayerMask(int mask) => new LayerMask { value = mask };
     public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
 
     public static int GetMask(params string[] layerNames)
     {
@@ -55,7 +54,6 @@ public class Rigidbody : Component
     public bool isKinematic { get; set; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-    public void MovePosition(Vector3 position) => this.position = position;
     public void MoveRotation(Quaternion rot) => rotation = rot;
 }
 

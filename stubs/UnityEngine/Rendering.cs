@@ -43,7 +43,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
-        public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
 
         public int[] triangles
@@ -147,7 +146,6 @@ namespace UnityEngine
         public int GetPropertyCount() => properties.Length;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => properties[propertyIndex].type;
         public string GetPropertyName(int propertyIndex) => properties[propertyIndex].name;
-        public int FindPropertyIndex(string propertyName) => Array.FindIndex(properties, p => p.name == propertyName);
         internal bool Has(int id) => properties.Any(p => PropertyToID(p.name) == id);
     }
 
@@ -186,9 +184,7 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => values[(nameID, Slot.Value)] = value;
         public Texture GetTexture(string name) => Get<Texture>(Id(name), Slot.Value, null);
         public void SetTexture(string name, Texture value) => values[(Id(name), Slot.Value)] = value;
-        public Vector2 GetTextureScale(string name) => Get(Id(name), Slot.Scale, Vector2.one);
         public void SetTextureScale(string name, Vector2 value) => values[(Id(name), Slot.Scale)] = value;
-        public Vector2 GetTextureOffset(string name) => Get(Id(name), Slot.Offset, Vector2.zero);
         public void SetTextureOffset(string name, Vector2 value) => values[(Id(name), Slot.Offset)] = value;
 
         public string[] GetTexturePropertyNames() => Enumerable.Range(0, shader.GetPropertyCount())
@@ -196,7 +192,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -211,33 +206,28 @@ namespace UnityEngine
         Color[] pixels;
         static Texture2D normal;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             pixels = new Color[width * height];
         }
-
-        public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
 
         public static Texture2D normalTexture
         {
             get
             {
                 if (normal) return normal;
-                normal = new Texture2D(4, 4) { name = "UnityNormalMap" };
+                normal = new Texture2D(4, 4, TextureFormat.RGBA32, false, true) { name = "UnityNormalMap" };
                 normal.SetPixels(Enumerable.Repeat(new Color(0.5f, 0.5f, 1, 0.5f), 16).ToArray());
                 return normal;
             }
         }
 
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color GetPixel(int x, int y) => pixels[Wrap(y, height) * width + Wrap(x, width)];
-        int Wrap(int i, int n) => wrapMode == TextureWrapMode.Repeat ? (i % n + n) % n : Math.Clamp(i, 0, n - 1);
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => isReadable &= !makeNoLongerReadable;
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+            if (makeNoLongerReadable) pixels = null;
+        }
     }
 }

@@ -98,6 +98,5 @@ public class Transform : Component, IEnumerable
         return new Vector3(q.x / localScale.x, q.y / localScale.y, q.z / localScale.z);
     }
 
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 }
