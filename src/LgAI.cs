@@ -884,12 +884,14 @@ namespace Dalvitro
                 UpdateState(State.Hunt);
                 return;
             }
-            // PickRoute writes a fresh route into the field. A punishing coil strikes along the
-            // old route even when no route is clear.
+            // A successful pick writes a fresh route into the field and a failed one leaves it, so a
+            // punishing coil strikes along the old route even when no route is clear.
             if (stateClock >= CoilTime)
             {
                 // victim may have crouched or shifted into cover since the pick
-                if (!RouteClear(victim, route) && !PickRoute(victim, out route) && !punishStrike)
+                bool clear = RouteClear(victim, route);
+                if (!clear && PickRoute(victim, out var picked)) { route = picked; clear = true; }
+                if (!clear && !punishStrike)
                 {
                     coilBlock = 0.6f;
                     EndStrike();
@@ -1746,8 +1748,8 @@ namespace Dalvitro
 
         void SetFrozen(bool f)
         {
-            if (f) { enemy.NavMeshAgent.ResetPath(); enemy.NavMeshAgent.Warp(enemy.Rigidbody.transform.position); HoldStill(); }
             Rpc("FrozenRPC", RpcTarget.All, f);
+            if (f) { enemy.NavMeshAgent.ResetPath(); enemy.NavMeshAgent.Warp(enemy.Rigidbody.transform.position); HoldStill(); }
         }
 
         void SetNeck(float progress, bool advancing, float rate)

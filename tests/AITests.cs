@@ -81,6 +81,17 @@ public class AITests
         Assert.False(ai.frozen);
         Wait(() => ai.currentState == State.Coil, 0.5f);
         Assert.True(Flat(ai, at) > 0.3f);
+
+        // Walking up behind the host when he turns round, he settles in a puff of dust.
+        ai = Host.Level("[Audio]", "Whispers = false");
+        Host.Look(Host.Me, new Vector3(0f, 1.5f, -10f));
+        Host.Place(ai, new Vector3(0f, 0f, 8f), Vector3.back);
+        Host.RunUntil(() => ai.currentState == State.Idle, 2f);
+        Host.Sight(ai, Host.Me);
+        Wait(() => ai.enemy.Rigidbody.rb.linearVelocity.magnitude > 1f, 1f);
+        Host.Look(Host.Me, ai.visuals.EyePosition);
+        Engine.Step(0.02f);
+        Assert.True(ai.frozen && ai.visuals.dust.isPlaying);
     }
 
     [Fact]
@@ -88,7 +99,6 @@ public class AITests
     {
         var ai = Host.Level("[Audio]", "Whispers = false");
         PhotonNetwork.InRoom = true;
-        Host.Other.photonView.Owner = new Photon.Realtime.Player(2);
         Host.Look(Host.Me, new Vector3(0f, 1.5f, -10f));
         Host.Place(ai, new Vector3(-10f, 0f, 6f), Vector3.back);
         Host.RunUntil(() => ai.currentState == State.Idle, 2f);
@@ -187,6 +197,19 @@ public class AITests
         Engine.Run(1f);
         Assert.InRange(Flat(ai, guest), 1.3f, 2.2f);
         Assert.Equal((State.Hunt, 100), (ai.currentState, Host.Other.playerHealth.health));
+
+        // Crouched with his face to that wall, the guest grabs him: the punishing strike lunges low all the same.
+        ai = Host.Level("[Audio]", "Whispers = false");
+        Host.Look(Host.Other, new Vector3(-20f, 1.5f, -10f));
+        Host.Other.isCrouching = true;
+        GameContent.Wall(new Vector3(-10.38f, 1.5f, -10f), new Vector3(0.2f, 3f, 3f));
+        Host.Place(ai, new Vector3(-10f, 0f, -7f), Vector3.back);
+        Host.RunUntil(() => ai.currentState == State.Idle, 2f);
+        ai.enemy.Rigidbody.grabbed = true;
+        ai.enemy.Rigidbody.onGrabbedPlayerAvatar = Host.Other;
+        ai.enemy.Rigidbody.onGrabbed.Invoke();
+        Wait(() => ai.currentState == State.Lunge, 1f);
+        Assert.Equal((LgAI.Route.Low, true), (ai.route, ai.provoked));
     }
 
     [Fact]

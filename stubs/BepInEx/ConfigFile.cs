@@ -41,7 +41,7 @@ namespace BepInEx.Configuration
             if (read.TryGetValue((section, key), out var text))
             {
                 try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
-                catch (FormatException) { }
+                catch (Exception e) when (e is FormatException or OverflowException or InvalidCastException) { }
             }
             var range = configDescription.AcceptableValues;
             if (range != null) value = (T)range.Clamp(value);

@@ -173,6 +173,8 @@ public static class GameContent
         new GameObject("Level Generator").AddComponent<LevelGenerator>();
     }
 
+    static int actors = 1;
+
     /// <summary>A player at the position (feet), health 100 of 100, eyes 1.5 m up (PlayerVisionTarget.VisionTransform,
     /// with the flashlight under them), on the Player layer; the local one has the main camera at its eyes.</summary>
     public static PlayerAvatar Player(string name, Vector3 position, bool isLocal)
@@ -184,7 +186,9 @@ public static class GameContent
         var box = go.AddComponent<BoxCollider>();
         box.center = Vector3.up * 0.9f;
         box.size = new Vector3(0.6f, 1.8f, 0.6f);
-        go.AddComponent<PhotonView>();
+        var view = go.AddComponent<PhotonView>();
+        // Another player is another peer, with an actor number of its own.
+        if (!isLocal) view.Owner = new Photon.Realtime.Player(++actors);
         var avatar = go.AddComponent<PlayerAvatar>();
         avatar.playerName = name;
         avatar.isLocal = isLocal;
