@@ -272,7 +272,7 @@ namespace Dalvitro
                 return;
             }
             if (Moving)
-                StairAssist.FixedTick(enemy, 0.76f, 0.3f);
+                StairAssist.FixedTick(enemy, LgFactory.PivotHeight, 0.3f);
         }
 
         // the local player's gaze: the host records his own directly, a client reports to the host
@@ -294,7 +294,7 @@ namespace Dalvitro
                 return;
             // A true is resent at least every 0.5 s so the host's 1.5 s expiry never lapses while
             // the gaze lasts. A false is sent only once, on the change.
-            if (w != sentWatching || (w && Time.time - sentTime > 0.5f))
+            if (w != sentWatching || (w && Time.time - sentTime > HeartbeatInterval))
             {
                 sentWatching = w;
                 sentTime = Time.time;
@@ -405,7 +405,7 @@ namespace Dalvitro
                     staredAt[p] = Time.time;
                     if (s + dt >= lim) { StartStarePunish(p); return; }
                 }
-                else if (stare.ContainsKey(p) && (!startOk || !staredAt.TryGetValue(p, out float la) || Time.time - la > 0.6f))
+                else if (stare.ContainsKey(p) && (!startOk || !staredAt.TryGetValue(p, out float la) || Time.time - la > StareGrace))
                     stare.Remove(p); // the timer runs out if they look away for a moment
             }
         }
@@ -418,7 +418,7 @@ namespace Dalvitro
             // freeze is kept until +0.82 s, so he stays still through the blink and is already
             // coiling when the hold ends.
             punishAt = Time.time + BlinkLead + 0.12f;
-            blind[p] = new Vector2(Time.time + BlinkLead - 0.05f, Time.time + BlinkLead + 0.5f + 0.15f);
+            blind[p] = new Vector2(Time.time + BlinkLead - 0.05f, Time.time + BlinkLead + BlinkWindow + 0.15f);
             blinkHoldUntil = punishAt + 0.1f;
             stare.Clear();
             Rpc("BlinkRPC", RpcTarget.All, p.photonView.ViewID);
@@ -489,7 +489,7 @@ namespace Dalvitro
                 TeleportTo(dest, ppos);
                 // This counts as appearing only when the player ends up within 7 m flat, the reach
                 // that StateLunge and StateFace accept.
-                return FlatDistance(p) <= 7f;
+                return FlatDistance(p) <= MaxStrikeReach;
             }
             return false;
         }
@@ -528,7 +528,7 @@ namespace Dalvitro
             foreach (var p in SemiFunc.PlayerGetList())
             {
                 if (!Valid(p) || FlatDistance(p) > tc) continue;
-                if (Mathf.Abs(p.transform.position.y - (pos.y - 0.76f)) > 2f) continue; // a floor above or below is not close
+                if (Mathf.Abs(p.transform.position.y - (pos.y - LgFactory.PivotHeight)) > 2f) continue; // a floor above or below is not close
                 touchCooldown = 1f;
                 LgPlugin.Debug($"[Dalvitro] {p.playerName} came too close");
                 Punish(p);
@@ -914,7 +914,7 @@ namespace Dalvitro
                 SetNeck(0f, true, 1f / LungeTime);
             }
             // 7 m flat is the furthest the lunge and the bite accept.
-            if (!Valid(victim) || FlatDistance(victim) > 7f)
+            if (!Valid(victim) || FlatDistance(victim) > MaxStrikeReach)
             {
                 UpdateState(State.Retract);
                 return;
@@ -936,7 +936,7 @@ namespace Dalvitro
             if (!actionDone && stateClock >= BiteAt)
             {
                 actionDone = true;
-                if (Valid(victim) && FlatDistance(victim) <= 7f)
+                if (Valid(victim) && FlatDistance(victim) <= MaxStrikeReach)
                 {
                     Hurt(victim, punishStrike ? LgPlugin.PunishDamage.Value : LgPlugin.BiteDamage.Value);
                     LgPlugin.Debug($"[Dalvitro] bit {victim.playerName}{(punishStrike ? " (light)" : "")}");
@@ -1047,7 +1047,7 @@ namespace Dalvitro
                     if (d >= best) continue;
                     best = d;
                     found = p;
-                    underNose = d <= 2.5f;
+                    underNose = d <= NoseRange;
                 }
                 if (found)
                 {
@@ -1066,7 +1066,7 @@ namespace Dalvitro
             dest.y = 0f;
             // He travels while more than 1.6 m flat from the spot, for at most 12 s, and gives up
             // early if stuck for 2 s once he has travelled 2 s.
-            if (dest.magnitude >= SpawnTime && searchTravel <= 12f && !(searchTravel > 2f && enemy.Rigidbody.notMovingTimer > 2f))
+            if (dest.magnitude >= 1.6f && searchTravel <= 12f && !(searchTravel > 2f && enemy.Rigidbody.notMovingTimer > 2f))
             {
                 Walk(agentDestination, LgPlugin.SearchSpeed.Value, 20f);
                 SemiFunc.EnemyCartJump(enemy);
@@ -1090,7 +1090,7 @@ namespace Dalvitro
                 return false;
             var pos = enemy.Rigidbody.transform.position;
             float d = FlatDistance(p);
-            float levelDiff = Mathf.Abs(p.transform.position.y - (pos.y - 0.76f)); // body centre, not the floor
+            float levelDiff = Mathf.Abs(p.transform.position.y - (pos.y - LgFactory.PivotHeight)); // body centre, not the floor
             var eye = visuals ? visuals.EyePosition : pos + Vector3.up * 1.4f;
             var cam = p.PlayerVisionTarget.VisionTransform.position;
             var chest = p.transform.position + Vector3.up * 0.3f;
@@ -1115,7 +1115,7 @@ namespace Dalvitro
                 return false;
             }
             // Further out, sight ends at 30 m flat or 6 m of height difference.
-            if (d > 30f || levelDiff > 6f) return false;
+            if (d > SightRange || levelDiff > 6f) return false;
             return LineClear(eye, cam) || LineClear(eye, chest);
         }
 
@@ -1204,7 +1204,7 @@ namespace Dalvitro
                 // The body is lifted toward 0.76 m above the floor below. Upward speed is six
                 // times the gap, capped at 4 m/s, and never slows a faster rise: a body 0.3 m low
                 // rises at 1.8 m/s. Horizontal speed loses 20% each step.
-                float lift = hit.point.y + 0.76f - rb.position.y;
+                float lift = hit.point.y + LgFactory.PivotHeight - rb.position.y;
                 var v = rb.linearVelocity;
                 rb.linearVelocity = new Vector3(v.x * 0.8f, lift > 0f ? Mathf.Max(v.y, Mathf.Min(lift * 6f, 4f)) : v.y, v.z * 0.8f);
             }
@@ -1251,7 +1251,7 @@ namespace Dalvitro
             if (FlatDistance(p) > LgPlugin.StrikeRange.Value)
                 return false;
             // a floor above or below is out of reach
-            if (Mathf.Abs(p.transform.position.y - (enemy.Rigidbody.transform.position.y - 0.76f)) > 2.6f)
+            if (Mathf.Abs(p.transform.position.y - (enemy.Rigidbody.transform.position.y - LgFactory.PivotHeight)) > StrikeHeight)
                 return false;
             // All holds every enabled Lg, so two never strike the same player at once.
             foreach (var o in All)
@@ -1459,7 +1459,7 @@ namespace Dalvitro
                 if (!Valid(p))
                     continue;
                 float d = FlatDistance(p);
-                if (d > bd || Mathf.Abs(p.transform.position.y - (pos.y - 0.76f)) > 3f)
+                if (d > bd || Mathf.Abs(p.transform.position.y - (pos.y - LgFactory.PivotHeight)) > 3f)
                     continue;
                 var camPt = p.PlayerVisionTarget.VisionTransform.position;
                 var vis = p.transform.position + Vector3.up * 0.3f;
@@ -1622,7 +1622,7 @@ namespace Dalvitro
             if (!always && !frozen && (currentState == State.Hunt || currentState == State.Search))
                 return;
             // Contact from further than 7 m flat is not punished.
-            if (FlatDistance(p) > 7f)
+            if (FlatDistance(p) > MaxStrikeReach)
                 return;
             touchCooldown = 1f;
             LgPlugin.Debug($"[Dalvitro] {p.playerName} touched him");
@@ -1830,15 +1830,14 @@ namespace Dalvitro
         [PunRPC]
         void BlinkRPC(int viewID, PhotonMessageInfo info = default)
         {
-            // Only the punished player's own client suppresses its gaze. warn equals BlinkLead on
-            // the host, and this window ends 0.15 s before the host's window for the same player.
+            // Only the punished player's own client suppresses its gaze. This window ends 0.15 s
+            // before the host's window for the same player.
             if (!SemiFunc.MasterOnlyRPC(info)) return;
             var p = FindPlayer(viewID);
             if (!p || !p.isLocal) return;
-            const float warn = 0.6f;
-            blinkSuppressFrom = Time.time + warn - 0.05f;
-            blinkSuppressUntil = Time.time + warn + 0.5f;
-            if (visuals) visuals.PlayBlink(warn);
+            blinkSuppressFrom = Time.time + BlinkLead - 0.05f;
+            blinkSuppressUntil = Time.time + BlinkLead + BlinkWindow;
+            if (visuals) visuals.PlayBlink(BlinkLead);
         }
 
         [PunRPC]
@@ -1890,7 +1889,7 @@ namespace Dalvitro
             var p = FindPlayer(info.Sender);
             if (!p || p.isLocal)
                 return;
-            ReportWatch(p, watching, 1.5f);
+            ReportWatch(p, watching, WatchTimeout);
         }
     }
 }

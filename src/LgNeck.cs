@@ -123,7 +123,7 @@ public class LgNeck : MonoBehaviour
                 float bRing = Mathf.Pow(Mathf.Max(0f, ca), 8f) * (0.25f + 0.55f * ribs);
                 // Two cords running either side of the opposite side.
                 float fromBack = Mathf.Abs(Mathf.DeltaAngle(a * Mathf.Rad2Deg, 180f)) * Mathf.Deg2Rad;
-                float groove = 0.1f * Mathf.Exp(-Mathf.Pow((fromBack - 0.55f) / RestLength, 2f));
+                float groove = 0.1f * Mathf.Exp(-Mathf.Pow((fromBack - 0.55f) / 0.2f, 2f));
                 float rad = rr * (1f + bRing + groove + 0.06f * ribs);
                 int idx = i * (Sides + 1) + s;
                 // The spine is in world space, so each point is converted into this object's local

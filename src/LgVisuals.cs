@@ -66,7 +66,7 @@ public class LgVisuals : MonoBehaviour
     static readonly Color ToothGlow = new Color(0.85f, 0.85f, 0.78f);
     static readonly RaycastHit[] Hits = new RaycastHit[16];
 
-    internal Vector3 EyePosition => face ? face.position : transform.position + Vector3.up * 2.15f;
+    internal Vector3 EyePosition => face ? face.position : transform.position + Vector3.up * LgFactory.EyeHeight;
 
     internal Vector3 HeadPosition => head ? head.position : EyePosition;
 
