@@ -4,7 +4,6 @@ using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Events;
 
 namespace Dalvitro
 {
@@ -154,19 +153,19 @@ namespace Dalvitro
         {
             enemy = GetComponent<Enemy>();
             photonView = GetComponent<PhotonView>();
-            GetComponent<EnemyVision>().onVisionTriggered.AddListener(new UnityAction(OnVisionTriggered));
-            GetComponent<EnemyStateInvestigate>().onInvestigateTriggered.AddListener(new UnityAction(OnInvestigate));
-            GetComponent<EnemyStateSpawn>().OnSpawn.AddListener(new UnityAction(OnSpawn));
-            GetComponent<EnemyStateDespawn>().OnDespawn.AddListener(new UnityAction(OnDespawn));
+            GetComponent<EnemyVision>().onVisionTriggered.AddListener(OnVisionTriggered);
+            GetComponent<EnemyStateInvestigate>().onInvestigateTriggered.AddListener(OnInvestigate);
+            GetComponent<EnemyStateSpawn>().OnSpawn.AddListener(OnSpawn);
+            GetComponent<EnemyStateDespawn>().OnDespawn.AddListener(OnDespawn);
             var eh = GetComponent<EnemyHealth>();
-            eh.onHurt.AddListener(new UnityAction(OnHurt));
-            eh.onDeath.AddListener(new UnityAction(OnDeath));
+            eh.onHurt.AddListener(OnHurt);
+            eh.onDeath.AddListener(OnDeath);
             // The Rigidbody child is optional. Without it, grabs and touches never provoke him.
             var rb = transform.parent.Find("Rigidbody")?.GetComponent<EnemyRigidbody>();
             if (rb)
             {
-                rb.onGrabbed.AddListener(new UnityAction(OnGrabbed));
-                rb.onTouchPlayer.AddListener(new UnityAction(OnTouched));
+                rb.onGrabbed.AddListener(OnGrabbed);
+                rb.onTouchPlayer.AddListener(OnTouched);
             }
         }
 
@@ -290,7 +289,7 @@ namespace Dalvitro
                     ReportWatch(me, w, 0.25f);
                 return;
             }
-            if (!SemiFunc.IsMultiplayer() || !(bool)photonView)
+            if (!SemiFunc.IsMultiplayer() || !photonView)
                 return;
             // A true is resent at least every 0.5 s so the host's 1.5 s expiry never lapses while
             // the gaze lasts. A false is sent only once, on the change.
@@ -499,7 +498,7 @@ namespace Dalvitro
             enemy.EnemyTeleported(pos);
             var d = faceTowards - pos; d.y = 0f;
             if (d.sqrMagnitude > 0.01f) transform.rotation = Quaternion.LookRotation(d.normalized);
-            Rpc("MovedRPC", RpcTarget.All, UnityEngine.Random.Range(0, 10000));
+            Rpc("MovedRPC", RpcTarget.All, Random.Range(0, 10000));
         }
 
         /// <summary>
@@ -543,7 +542,7 @@ namespace Dalvitro
             // restore it. A value of 0, also sent when there is no EnemyHealth, restores nothing.
             var pos = enemy.Rigidbody.transform.position;
             Rpc("SfxAtRPC", RpcTarget.All, (int)Bank.Vanish, LgSounds.Next(Bank.Vanish),
-                (Vector3)(visuals ? visuals.EyePosition : pos + Vector3.up * 1.4f));
+                visuals ? visuals.EyePosition : pos + Vector3.up * 1.4f);
             SetTarget(null);
             huntPunish = false;
             stare.Clear();
@@ -641,13 +640,13 @@ namespace Dalvitro
             if (hidden.Count > 0) pool = hidden;
             // The pick is random among the hidden points, or among the whole pool if every point
             // is in someone's view.
-            var pick = pool[UnityEngine.Random.Range(0, pool.Count)];
+            var pick = pool[Random.Range(0, pool.Count)];
             if (!NavMesh.SamplePosition(pick.transform.position, out var h, 2f, NavMesh.AllAreas))
                 return false;
             // He arrives facing the noise, not the player.
             TeleportTo(h.position, noise);
             Rpc("DoorRPC", RpcTarget.All);
-            Rpc("SfxAtRPC", RpcTarget.All, (int)Bank.Door, LgSounds.Next(Bank.Door), (Vector3)(h.position + Vector3.up * 1.8f));
+            Rpc("SfxAtRPC", RpcTarget.All, (int)Bank.Door, LgSounds.Next(Bank.Door), h.position + Vector3.up * 1.8f);
             doorCooldown = LgPlugin.DoorCooldown.Value;
             SetTarget(player);
             lastKnown = noise;
@@ -809,13 +808,11 @@ namespace Dalvitro
                 return;
             }
             var dist = FlatDistance(target);
-            // This local shadows the route field; StartCoil copies it there.
-            LgAI.Route route;
             // While held he never starts a coil from the hunt; only punishments coil while held.
-            if (!frozen && CanStrikeNow(target, out route))
+            if (!frozen && CanStrikeNow(target, out var r))
             {
                 blockedTimer = 0f;
-                StartCoil(target, route, huntPunish);
+                StartCoil(target, r, huntPunish);
                 return;
             }
             // in range but no clear route: after a while, step to another side of them
@@ -1295,7 +1292,7 @@ namespace Dalvitro
         {
             var vt = p.PlayerVisionTarget.VisionTransform;
             return p.isCrouching || p.isCrawling ||
-                Physics.Raycast(vt.position, Vector3.up, 1.1f, (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+                Physics.Raycast(vt.position, Vector3.up, 1.1f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
         }
 
         bool PickRoute(PlayerAvatar p, out Route r)
@@ -1350,7 +1347,7 @@ namespace Dalvitro
             // Hits is one static buffer shared by every instance and by both casts, and it holds
             // at most 24 results.
             int n = Physics.SphereCastNonAlloc(from, radius, d / len, Hits, len,
-                (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+                SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
                 var t = Hits[i].transform;
@@ -1497,7 +1494,7 @@ namespace Dalvitro
             if (len < 0.0001f)
                 return true;
             int n = Physics.RaycastNonAlloc(from, d / len, Hits, len,
-                (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+                SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
                 var t = Hits[i].transform;

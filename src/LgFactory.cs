@@ -75,7 +75,7 @@ internal static class LgFactory
             // Without the donor, vision keeps the cloned base's settings plus the fixed overrides
             // in BuildTemplate.
             if (donorPrefab) visionTemplate = donorPrefab.GetComponentInChildren<EnemyVision>(true);
-            else LgPlugin.Log.LogWarning($"Rugrat not found; Dalvitro's eyes use default settings.");
+            else LgPlugin.Log.LogWarning("Rugrat not found; Dalvitro's eyes use default settings.");
 
             LoadAssets();
             Template = BuildTemplate(basePrefab, health, visionTemplate);

@@ -223,7 +223,7 @@ public class LgVisuals : MonoBehaviour
         PlayerAvatar me = PlayerAvatar.instance;
         // Held still only while the local player watches and the creature is either frozen or
         // targeting this player.
-        locked = watched & canLock && (ai.frozen || me && ai.target == me);
+        locked = watched && canLock && (ai.frozen || me && ai.target == me);
         // If the shared transform has moved more than 3 m from the held model (9 is 3 squared),
         // let go so the model catches up instead of staying far from the body.
         if (locked && (followTarget.position - transform.position).sqrMagnitude > 9f) locked = false;
@@ -232,12 +232,12 @@ public class LgVisuals : MonoBehaviour
         // moves.
         if (!locked) transform.SetPositionAndRotation(followTarget.position, followTarget.rotation);
         if (locked && !wasLocked) OnLocked();
-        if (!locked & wasLocked) lockLook = Vector2.zero;
+        if (!locked && wasLocked) lockLook = Vector2.zero;
         lockedFor = locked ? lockedFor + dt : 0f;
 
         if (stunned && !wasStunned)
         {
-            LgSounds.Play(Bank.Stun, EyePosition, -1, 1f, false, null);
+            LgSounds.Play(Bank.Stun, EyePosition);
             Play("Stun", 0.15f);
         }
         wasStunned = stunned;
@@ -264,7 +264,7 @@ public class LgVisuals : MonoBehaviour
         {
             blinkAt = -1f;
             if (CameraGlitch.Instance) CameraGlitch.Instance.PlayShort();
-            LgSounds.Play(Bank.Blink, EyePosition, -1, 1f, true, null);
+            LgSounds.Play(Bank.Blink, EyePosition, flat: true);
         }
     }
 
@@ -339,7 +339,7 @@ public class LgVisuals : MonoBehaviour
                 twitch += new Vector3(Random.Range(-5f, 5f), Random.Range(-3f, 3f), Random.Range(-7f, 7f));
                 // Drift adds up across twitches but stays within 14 degrees of rest.
                 twitch = Vector3.ClampMagnitude(twitch, 14f);
-                LgSounds.Play(Bank.Settle, EyePosition, -1, 0.35f, false, null);
+                LgSounds.Play(Bank.Settle, EyePosition, volume: 0.35f);
             }
             // When tracking, the head already faces the target, so the lock look is dropped.
             Vector2 look = tracking ? Vector2.zero : lockLook;
@@ -516,7 +516,7 @@ public class LgVisuals : MonoBehaviour
             if (!bitePlayed && ai.StateClock >= 0.68f)
             {
                 bitePlayed = true;
-                FromHead(Bank.Bite, -1, 1f);
+                FromHead(Bank.Bite);
                 if (mine)
                 {
                     GameDirector.instance.CameraImpact.Shake(6f, 0.2f);
@@ -592,8 +592,7 @@ public class LgVisuals : MonoBehaviour
 
     void OnFaceStart(bool mine)
     {
-        int index = ai.shriekIndex;
-        FromHead(ai.provoked ? Bank.Scream : Bank.Shriek, index, 1f);
+        FromHead(ai.provoked ? Bank.Scream : Bank.Shriek, ai.shriekIndex);
         if (!mine) return;
         if (CameraGlitch.Instance) CameraGlitch.Instance.PlayTiny();
         GameDirector.instance.CameraImpact.Shake(4f, 0.15f);
@@ -664,16 +663,16 @@ public class LgVisuals : MonoBehaviour
         switch (s)
         {
             case LgAI.State.Spawn:
-                LgSounds.Play(Bank.Spawn, transform.position + Vector3.up, -1, 1f, false, null);
+                LgSounds.Play(Bank.Spawn, transform.position + Vector3.up);
                 break;
             case LgAI.State.Coil:
-                FromHead(Bank.Tell, -1, ai.victim && ai.victim.isLocal ? 1.15f : 1f);
+                FromHead(Bank.Tell, volume: ai.victim && ai.victim.isLocal ? 1.15f : 1f);
                 break;
             case LgAI.State.Lunge:
-                FromHead(Bank.Lunge, -1, 1f);
+                FromHead(Bank.Lunge);
                 break;
             case LgAI.State.Retract:
-                if (ai.neckProgress > 0.05f) FromHead(Bank.Retract, -1, 1f);
+                if (ai.neckProgress > 0.05f) FromHead(Bank.Retract);
                 break;
             case LgAI.State.Despawn:
                 locked = false;
@@ -689,7 +688,7 @@ public class LgVisuals : MonoBehaviour
         if (Time.time - lastSettle > 0.6f)
         {
             lastSettle = Time.time;
-            LgSounds.Play(Bank.Settle, EyePosition, -1, 1f, false, null);
+            LgSounds.Play(Bank.Settle, EyePosition);
         }
         settleKick = 1f;
         // Dust only when the body moves faster than about 0.7 m/s, and at most every 2 s.
@@ -737,7 +736,7 @@ public class LgVisuals : MonoBehaviour
         if (Time.time - lastHurtSound > 0.35f)
         {
             lastHurtSound = Time.time;
-            LgSounds.Play(Bank.Hurt, EyePosition, -1, 1f, false, null);
+            LgSounds.Play(Bank.Hurt, EyePosition);
         }
         // The sound above still plays; the hurt animation and unlock are skipped during stun,
         // strike and spawn.
@@ -755,13 +754,13 @@ public class LgVisuals : MonoBehaviour
 
     internal void PlayDeath()
     {
-        LgSounds.Play(Bank.Death, EyePosition, -1, 1f, false, null);
+        LgSounds.Play(Bank.Death, EyePosition);
     }
 
     internal void PlayBank(Bank bank, int index)
     {
         if (!isActiveAndEnabled) return;
-        LgSounds.Play(bank, bank == Bank.Whisper ? EyePosition : transform.position + Vector3.up, index, 1f, false, null);
+        LgSounds.Play(bank, bank == Bank.Whisper ? EyePosition : transform.position + Vector3.up, index);
     }
 
     void MirrorHurtFlash()
