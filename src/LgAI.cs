@@ -1059,11 +1059,11 @@ namespace Dalvitro
                     return;
                 }
             }
-            var dest = enemy.Rigidbody.transform.position - agentDestination;
-            dest.y = 0f;
+            var fromSpot = enemy.Rigidbody.transform.position - agentDestination;
+            fromSpot.y = 0f;
             // He travels while more than 1.6 m flat from the spot, for at most 12 s, and gives up
             // early if stuck for 2 s once he has travelled 2 s.
-            if (dest.magnitude >= 1.6f && searchTravel <= 12f && !(searchTravel > 2f && enemy.Rigidbody.notMovingTimer > 2f))
+            if (fromSpot.magnitude >= 1.6f && searchTravel <= 12f && !(searchTravel > 2f && enemy.Rigidbody.notMovingTimer > 2f))
             {
                 Walk(agentDestination, LgPlugin.SearchSpeed.Value, 20f);
                 SemiFunc.EnemyCartJump(enemy);
@@ -1459,8 +1459,8 @@ namespace Dalvitro
                 if (d > bd || Mathf.Abs(p.transform.position.y - (pos.y - LgFactory.PivotHeight)) > 3f)
                     continue;
                 var camPt = p.PlayerVisionTarget.VisionTransform.position;
-                var vis = p.transform.position + Vector3.up * 0.3f;
-                if (d > 2f && !LineClear(eye, camPt) && !LineClear(pelvisOff, camPt) && !LineClear(pelvisOff, vis))
+                var chest = p.transform.position + Vector3.up * 0.3f;
+                if (d > 2f && !LineClear(eye, camPt) && !LineClear(pelvisOff, camPt) && !LineClear(pelvisOff, chest))
                     continue; // further off, and hidden behind a corner
                 best = p;
                 bd = d;

@@ -161,10 +161,10 @@ internal static class LgFactory
 
         // Children are found by name. A missing one is null, and the next dereference throws into
         // the catch in TryRegister.
-        var enemyGo = parent.EnableObject.transform;
-        var controller = enemyGo.Find("Controller");
-        var rigidbody = enemyGo.Find("Rigidbody");
-        var visuals = enemyGo.Find("[VISUALS]");
+        var enemyTransform = parent.EnableObject.transform;
+        var controller = enemyTransform.Find("Controller");
+        var rigidbody = enemyTransform.Find("Rigidbody");
+        var visuals = enemyTransform.Find("[VISUALS]");
         var alwaysActive = root.transform.Find("Always Active");
 
         // This prefers a material with _ColorOverlay and otherwise takes any material. It must run
@@ -186,8 +186,8 @@ internal static class LgFactory
         for (int i = visuals.childCount - 1; i >= 0; i--)
             UnityEngine.Object.DestroyImmediate(visuals.GetChild(i).gameObject);
 
-        var rb = rigidbody.Find("Investigate Ray");
-        if (rb) UnityEngine.Object.DestroyImmediate(rb.gameObject);
+        var ray = rigidbody.Find("Investigate Ray");
+        if (ray) UnityEngine.Object.DestroyImmediate(ray.gameObject);
         var hum = rigidbody.Find("Audio Source Humming");
         if (hum) UnityEngine.Object.DestroyImmediate(hum.gameObject);
 
@@ -201,14 +201,14 @@ internal static class LgFactory
                 var e = alwaysActive.Find(effect);
                 if (e) UnityEngine.Object.DestroyImmediate(e.gameObject);
             }
-            var dust = alwaysActive.Find("Death Effect");
-            if (dust)
+            var deathEffect = alwaysActive.Find("Death Effect");
+            if (deathEffect)
             {
-                UnityEngine.Object.DestroyImmediate(dust.GetComponent<PositionConstraint>());
-                ai.deathEffect = dust;
-                ai.particleSmoke = dust.Find("Particle Smoke")?.GetComponent<ParticleSystem>();
-                ai.particleBits = dust.Find("Particle Bits Far")?.GetComponent<ParticleSystem>();
-                ai.particleDirectionalBits = dust.Find("Particle Bits Short")?.GetComponent<ParticleSystem>();
+                UnityEngine.Object.DestroyImmediate(deathEffect.GetComponent<PositionConstraint>());
+                ai.deathEffect = deathEffect;
+                ai.particleSmoke = deathEffect.Find("Particle Smoke")?.GetComponent<ParticleSystem>();
+                ai.particleBits = deathEffect.Find("Particle Bits Far")?.GetComponent<ParticleSystem>();
+                ai.particleDirectionalBits = deathEffect.Find("Particle Bits Short")?.GetComponent<ParticleSystem>();
             }
         }
 
@@ -284,9 +284,9 @@ internal static class LgFactory
             copy.transform.localRotation = Quaternion.identity;
             copy.transform.localScale = Vector3.one * 0.55f;
             dustBurst = copy.GetComponent<ParticleSystem>();
-            var main01 = dustBurst.main;
-            main01.playOnAwake = false;
-            main01.loop = false;
+            var main = dustBurst.main;
+            main.playOnAwake = false;
+            main.loop = false;
             foreach (var ps in copy.GetComponentsInChildren<ParticleSystem>(true))
             {
                 var em = ps.emission;
@@ -321,16 +321,16 @@ internal static class LgFactory
     /// converted when the base material is compatible.</summary>
     private static Material? ConvertMaterials(GameObject model, Material? baseMaterial)
     {
-        Material? chest = null;
+        Material? skin = null;
         var renderers = model.GetComponentsInChildren<SkinnedMeshRenderer>(true);
         foreach (var r in renderers)
             foreach (var m in r.sharedMaterials)
-                if (m && m.name.StartsWith("LSkin")) chest = m;
+                if (m && m.name.StartsWith("LSkin")) skin = m;
 
         if (!baseMaterial)
         {
             LgPlugin.Log.LogWarning("No base material found; keeping Standard shader.");
-            return chest;
+            return skin;
         }
         var shader = baseMaterial.shader;
         var textureNames = baseMaterial.GetTexturePropertyNames();
@@ -339,7 +339,7 @@ internal static class LgFactory
         if (!baseMaterial.HasProperty("_ColorOverlay") || mainTex == null)
         {
             LgPlugin.Log.LogWarning($"Base enemy shader '{shader.name}' is not compatible; keeping Standard shader.");
-            return chest;
+            return skin;
         }
 
         var blackTex = SolidTexture(Color.black, true);
@@ -363,7 +363,7 @@ internal static class LgFactory
                     float glossiness = source.HasProperty("_Glossiness") ? source.GetFloat("_Glossiness") : 0.2f;
                     float metallic = source.HasProperty("_Metallic") ? source.GetFloat("_Metallic") : 0f;
                     // This is the square root of gloss. For example, gloss 0.25 gives 0.5.
-                    float unityRoughness = Mathf.Sqrt(glossiness);
+                    float smoothness = Mathf.Sqrt(glossiness);
                     var albedo = source.HasProperty("_MainTex") ? source.GetTexture("_MainTex") : null;
                     foreach (var prop in textureNames)
                     {
@@ -374,7 +374,7 @@ internal static class LgFactory
                         else if (prop.Contains("Metallic"))
                             mat.SetTexture(prop, SolidTexture(new Color(metallic, metallic, metallic, glossiness), true));
                         else if (prop.Contains("Smoothness"))
-                            mat.SetTexture(prop, SolidTexture(new Color(unityRoughness, unityRoughness, unityRoughness, unityRoughness), true));
+                            mat.SetTexture(prop, SolidTexture(new Color(smoothness, smoothness, smoothness, smoothness), true));
                         else if (prop.Contains("Normal"))
                             mat.SetTexture(prop, Texture2D.normalTexture);
                         else continue;
@@ -396,19 +396,19 @@ internal static class LgFactory
                         else if (name.Contains("Albedo") || name == "_Color") mat.SetColor(name, Color.white);
                     }
                     if (mat.HasProperty("_ColorOverlayAmount")) mat.SetFloat("_ColorOverlayAmount", 0f);
-                    if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", unityRoughness);
+                    if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", smoothness);
                     if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", metallic);
                     if (mat.HasProperty("_NormalStrength")) mat.SetFloat("_NormalStrength", 0f);
                     if (mat.HasProperty("_FresnelAmount")) mat.SetFloat("_FresnelAmount", 0f);
                     bySource[source] = mat;
-                    if (source.name.StartsWith("LSkin")) chest = mat;
+                    if (source.name.StartsWith("LSkin")) skin = mat;
                 }
                 slots[i] = mat;
             }
             r.sharedMaterials = slots;
         }
         LgPlugin.Log.LogInfo($"Converted {bySource.Count} materials to the game's enemy shader.");
-        return chest;
+        return skin;
     }
 
     private static Texture2D SolidTexture(Color c, bool linear)

@@ -113,18 +113,18 @@ public class LgNeck : MonoBehaviour
             float flare = 1f + 0.35f * Mathf.Exp(-edge / 0.05f);
             // The sixth power of a clipped sine gives narrow ribs, one per period.
             float ribs = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(2f * Mathf.PI * dist / period)), 6f);
-            float rr = Radius * thin * flare;
+            float ringRadius = Radius * thin * flare;
             for (int s = 0; s <= Sides; s++)
             {
                 float a = 2f * Mathf.PI * s / Sides;
                 float ca = Mathf.Cos(a), sa = Mathf.Sin(a);
                 var n = frame * ca + right * sa;
                 // A ridge on the frame side, raised further on each vertebra.
-                float bRing = Mathf.Pow(Mathf.Max(0f, ca), 8f) * (0.25f + 0.55f * ribs);
+                float ridge = Mathf.Pow(Mathf.Max(0f, ca), 8f) * (0.25f + 0.55f * ribs);
                 // Two cords running either side of the opposite side.
                 float fromBack = Mathf.Abs(Mathf.DeltaAngle(a * Mathf.Rad2Deg, 180f)) * Mathf.Deg2Rad;
                 float groove = 0.1f * Mathf.Exp(-Mathf.Pow((fromBack - 0.55f) / 0.2f, 2f));
-                float rad = rr * (1f + bRing + groove + 0.06f * ribs);
+                float rad = ringRadius * (1f + ridge + groove + 0.06f * ribs);
                 int idx = i * (Sides + 1) + s;
                 // The spine is in world space, so each point is converted into this object's local
                 // space. The mesh follows the body only while Build keeps being called.

@@ -325,12 +325,12 @@ namespace Dalvitro
             // Used if the item lookup fails. In single player there is no prefab then, so nothing
             // spawns and a warning is logged.
             string path = "Items/Item Gun Revolver";
-            GameObject fallback = null;
+            GameObject prefab = null;
             if (StatsManager.instance && StatsManager.instance.itemDictionary.TryGetValue(Gun, out Item item) && item
                 && item.prefab != null && item.prefab.IsValid())
             {
                 path = item.prefab.ResourcePath;
-                fallback = item.prefab.Prefab;
+                prefab = item.prefab.Prefab;
             }
 
             Vector3 forward = Vector3.ProjectOnPlane(avatar.transform.forward, Vector3.up).normalized;
@@ -360,7 +360,7 @@ namespace Dalvitro
                 // the prefab is instantiated locally.
                 GameObject gun = SemiFunc.IsMultiplayer()
                     ? PhotonNetwork.InstantiateRoomObject(path, pos, rot)
-                    : fallback ? Object.Instantiate(fallback, pos, rot) : null;
+                    : prefab ? Object.Instantiate(prefab, pos, rot) : null;
                 if (!gun)
                     LgPlugin.Log.LogWarning("Test spawns: could not spawn " + Gun);
             }
